@@ -368,7 +368,8 @@ internal class TrayApp : ApplicationContext
         tray.Visible = false;
         tray.Dispose();
         log?.Dispose();
-        ExitThread();
+        // Posted, so that a Quit met in the constructor, before Application.Run, still ends the loop.
+        OnUi(ExitThread);
     }
 
     private void OnUi(Action action)
