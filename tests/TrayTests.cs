@@ -283,13 +283,14 @@ public class TrayTests
     // it may show before it takes keys.
     static void Answer()
     {
+        string Boxes() => Run("xdotool", "search --name ^ChapChap$");
         string box = "";
-        WaitFor(() => (box = Run("xdotool", "search --name ^ChapChap$").Split('\n')[0]) != "", "la boîte de message");
+        WaitFor(() => (box = Boxes().Split('\n')[0]) != "", "la boîte de message");
         WaitFor(() =>
         {
             Run("xdotool", "windowfocus --sync " + box + " key Return");
             Thread.Sleep(300);
-            return !Run("xdotool", "search --name ^ChapChap$").Contains(box);
+            return !Boxes().Contains(box);
         }, "la boîte fermée");
     }
 
