@@ -230,20 +230,27 @@ public class TrayTests
         readonly long mark = LogLength();
         readonly ManualResetEventSlim built = new(), ended = new();
         List<Form> oldBalloons = new();
+        Exception? error;
 
         public Tray(bool background)
         {
             UiThread.Add(() =>
             {
-                oldBalloons = OpenBalloons();
-                App = new TrayApp(background);
-                Icon = Field<NotifyIcon>(App, "tray");
-                StartText = Icon.Text;
+                try
+                {
+                    oldBalloons = OpenBalloons();
+                    App = new TrayApp(background);
+                    Icon = Field<NotifyIcon>(App, "tray");
+                    StartText = Icon.Text;
+                    built.Set();
+                    Application.Run(App);
+                }
+                catch (Exception e) { error = e; }
                 built.Set();
-                Application.Run(App);
                 ended.Set();
             });
-            built.Wait();
+            Assert.True(built.Wait(20000), "ChapChap ne démarre pas");
+            if (error != null) throw error;
         }
 
         public Process Server => Field<Process>(App, "server");
