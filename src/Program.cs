@@ -268,7 +268,7 @@ internal class TrayApp : ApplicationContext
     {
         try
         {
-            var req = (HttpWebRequest)WebRequest.Create(Program.LocalUrl + "/api/info");
+            var req = WebRequest.Create(Program.LocalUrl + "/api/info");
             // Any failure or timeout after 2500 ms gives null, which is handled as an unknown
             // program.
             req.Timeout = 2500;
